@@ -73,7 +73,7 @@ namespace CALLAZA.EFAKTURY.Patch
         {
             // Example: root "C:\T" and path "C:\T\x\a.dll" give "x\a.dll". A path outside the root
             // falls back to its bare file name.
-            string sPredpona = a_sKoren.TrimEnd('\\') + "\\";
+            string sPredpona = a_sKoren.TrimEnd('\\') + Path.DirectorySeparatorChar;
             return a_sCesta.StartsWith(sPredpona, StringComparison.OrdinalIgnoreCase)
                  ? a_sCesta.Substring(sPredpona.Length)
                  : Path.GetFileName(a_sCesta);
