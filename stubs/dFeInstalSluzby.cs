@@ -46,14 +46,15 @@ namespace CALLAZA.EFAKTURY.Stub
                 Console.WriteLine("upgrade služby " + sSluzba + " v " + sAdresar);
                 foreach (string sSub in Directory.GetFiles(sZdroj))
                 {
-                    string sCiel = Path.Combine(sAdresar, Path.GetFileName(sSub));
+                    string sMeno = Path.GetFileName(sSub);
+                    string sCiel = Path.Combine(sAdresar, sMeno);
                     if (File.Exists(sCiel))
                     {
-                        File.Copy(sCiel, Path.Combine(sPrev, Path.GetFileName(sSub)), true);
-                        Console.WriteLine("odložený " + Path.GetFileName(sSub));
+                        File.Copy(sCiel, Path.Combine(sPrev, sMeno), true);
+                        Console.WriteLine("odložený " + sMeno);
                     }
                     File.Copy(sSub, sCiel, true);
-                    Console.WriteLine("nasadený " + Path.GetFileName(sSub));
+                    Console.WriteLine("nasadený " + sMeno);
                 }
                 return 0;
             }
