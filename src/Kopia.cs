@@ -144,6 +144,7 @@ namespace CALLAZA.EFAKTURY.Patch
         {
             string sPrev = Path.Combine(a_sCiel, c_sPrev);
             List<string> lstOdlozene = new List<string>();
+            List<string> lstNove = new List<string>();
 
             // The previous run's backup is discarded first. Because this happens inside the try, a
             // failure here leads to a rollback with an empty list.
@@ -162,7 +163,7 @@ namespace CALLAZA.EFAKTURY.Patch
                     string sZaloha = Path.Combine(sPrev, sRel);
                     Directory.CreateDirectory(Path.GetDirectoryName(sZaloha));
                     File.Copy(sCilSub, sZaloha, true);
-                    // An entry is added only after its copy succeeds, so the rollback touches only
+                    // An entry is added only after its copy succeeds, so the rollback restores only
                     // files that have a backup.
                     lstOdlozene.Add(sRel);
                 }
@@ -173,6 +174,8 @@ namespace CALLAZA.EFAKTURY.Patch
                 {
                     string sCilSub = Path.Combine(a_sCiel, sRel);
                     Directory.CreateDirectory(Path.GetDirectoryName(sCilSub));
+                    // A file that did not exist before is removed again by the rollback.
+                    if (!File.Exists(sCilSub)) lstNove.Add(sRel);
                     File.Copy(Path.Combine(a_sZdroj, sRel), sCilSub, true);
                     nNasadenych++;
                 }
@@ -182,7 +185,7 @@ namespace CALLAZA.EFAKTURY.Patch
             catch (Exception ex)
             {
                 a_log.m_Chyba("Nasadenie do " + a_sCiel + " zlyhalo", ex);
-                m_Vrat(sPrev, a_sCiel, lstOdlozene, a_log);
+                m_Vrat(sPrev, a_sCiel, lstOdlozene, lstNove, a_log);
                 return false;
             }
         }
@@ -193,9 +196,9 @@ namespace CALLAZA.EFAKTURY.Patch
             Directory.CreateDirectory(a_sPrev);
         }
 
-        private static void m_Vrat(string a_sPrev, string a_sCiel, IList<string> a_lstOdlozene, Log a_log)
+        private static void m_Vrat(string a_sPrev, string a_sCiel, IList<string> a_lstOdlozene, IList<string> a_lstNove, Log a_log)
         {
-            if (a_lstOdlozene.Count == 0)
+            if (a_lstOdlozene.Count == 0 && a_lstNove.Count == 0)
             {
                 a_log.m_Riadok("  vracať nie je čo - nič sa ešte neprepísalo.");
                 return;
@@ -208,6 +211,11 @@ namespace CALLAZA.EFAKTURY.Patch
                 // Errors are counted per file, so one failure does not stop the rest from being
                 // restored.
                 try { File.Copy(Path.Combine(a_sPrev, sRel), Path.Combine(a_sCiel, sRel), true); }
+                catch { nChyb++; }
+            }
+            foreach (string sRel in a_lstNove)
+            {
+                try { File.Delete(Path.Combine(a_sCiel, sRel)); }
                 catch { nChyb++; }
             }
             if (nChyb == 0)

@@ -86,17 +86,20 @@ namespace CALLAZA.EFAKTURY.Patch.Tests
         {
             string sZdroj = _oStroj.m_Subor("nasad", "zdroj"), sCiel = _oStroj.m_Subor("nasad", "ciel");
             m_Zaloz(sZdroj, "a.dll", "nový");
+            m_Zaloz(sZdroj, "n.dll", "pridaný");
             string sA = m_Zaloz(sCiel, "a.dll", "starý");
             string sB = m_Zaloz(sCiel, "b.dll", "starý b");
 
-            // b.dll is missing in the source, so its copy fails after a.dll has been replaced.
+            // b.dll is missing in the source, so its copy fails after a.dll has been replaced and
+            // n.dll added.
             using (Log oLog = new Log())
             {
-                Assert.False(Kopia.m_Nasad(sZdroj, sCiel, new[] { "a.dll", "b.dll" }, oLog));
+                Assert.False(Kopia.m_Nasad(sZdroj, sCiel, new[] { "a.dll", "n.dll", "b.dll" }, oLog));
                 Assert.True(oLog.p_Chyba);
             }
             Assert.Equal("starý", File.ReadAllText(sA));
             Assert.Equal("starý b", File.ReadAllText(sB));
+            Assert.False(File.Exists(Path.Combine(sCiel, "n.dll")));
             Assert.Equal("starý", File.ReadAllText(Path.Combine(sCiel, Kopia.c_sPrev, "a.dll")));
         }
     }
