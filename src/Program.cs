@@ -268,7 +268,7 @@ namespace CALLAZA.EFAKTURY.Patch
     private static string m_CoSoSubormi(int a_iKod, Sluzba a_s)
     {
       // 1 zlé parametre, 2 nie správca - vtedy sa na súbore nedotkla
-      if (a_iKod == 1 || a_iKod == 2) { return " Inštalátor skončil ešte pred prácou so súbormi - v adresári inštancie sa NIČ nezmenilo."; }
+      if (a_iKod == c_iZleParametre || a_iKod == c_iNieSpravca) { return " Inštalátor skončil ešte pred prácou so súbormi - v adresári inštancie sa NIČ nezmenilo."; }
       return " Pôvodné súbory sú v "+Path.Combine(a_s.p_Adresar, "PREV")+".";
     }
     //
